@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using WpdConverter.Core.Models;
+using WpdConverter.Core.Services;
 
 namespace WpdConverter.Core.Licensing;
 
@@ -21,7 +22,7 @@ public class LicenseManager
     public LicenseManager(ProductProfile product)
     {
         _product = product;
-        _data = Load();
+        _data = JsonFile.Read<LicenseData>(StatePath);
     }
 
     private string StatePath => Path.Combine(_product.DataFolder, "license.json");
@@ -98,23 +99,11 @@ public class LicenseManager
         }
     }
 
-    private LicenseData Load()
-    {
-        try
-        {
-            return JsonSerializer.Deserialize<LicenseData>(File.ReadAllText(StatePath)) ?? new LicenseData();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return new LicenseData();
-        }
-    }
+    private void Save() => JsonFile.Write(StatePath, _data);
 
-    private void Save()
+    private record LicenseData
     {
-        Directory.CreateDirectory(_product.DataFolder);
-        File.WriteAllText(StatePath, JsonSerializer.Serialize(_data));
+        public string? Key { get; init; }
+        public int TrialFilesUsed { get; init; }
     }
-
-    private record LicenseData(string? Key = null, int TrialFilesUsed = 0);
 }
