@@ -28,7 +28,7 @@ public partial class LicenseWindow : Window
 
         // If trial has expired, hide the continue button
         var status = App.LicenseManager.GetStatus();
-        if (status.State == LicenseState.Expired)
+        if (status.State == LicenseState.TrialExpired)
         {
             ContinueTrial.Visibility = Visibility.Collapsed;
         }

@@ -36,76 +36,6 @@ namespace LotusConverter.App.Views {
         private bool _settingsLoaded;
         private bool _suppressPresetChange;
 
-        internal Border TrialBanner;
-        internal TextBlock TrialBannerText;
-        internal Border UpdateBanner;
-        internal TextBlock UpdateBannerText;
-        internal Button UpdateDownloadButton;
-        internal TextBlock SourceFileCount;
-        internal CheckBox IncludeSubfoldersCheckBox;
-        internal CheckBox DetectByContentCheckBox;
-        internal CheckBox AddToExistingCheckBox;
-        internal Border DropZone;
-        internal StackPanel DropZoneDefault;
-        internal System.Windows.Shapes.Path DropZoneIcon;
-        internal TextBlock DropZoneText;
-        internal StackPanel FilePreviewPanel;
-        internal TextBlock PreviewFileCount;
-        internal TextBlock PreviewTotalSize;
-        internal TextBlock PreviewDateRange;
-        internal TextBlock FileCountText;
-        internal TextBox FileSearchBox;
-        internal TreeView FileTreeView;
-        internal Border ScanningOverlay;
-        internal TextBlock ScanningStatusText;
-        internal TextBlock ScanningDetailText;
-        internal Button StopScanButton;
-        internal StackPanel DestinationPanel;
-        internal TextBlock FormatLabel;
-        internal Grid FormatPanel;
-        internal ToggleButton FormatXlsx;
-        internal ToggleButton FormatPdf;
-        internal ToggleButton FormatHtml;
-        internal ToggleButton FormatMarkdown;
-        internal ToggleButton FormatCsv;
-        internal ToggleButton FormatXls;
-        internal RadioButton ModeAlongside;
-        internal RadioButton ModeReplace;
-        internal RadioButton ModeMirror;
-        internal TextBox OutputPathTextBox;
-        internal CheckBox KeepFolderStructureCheckBox;
-        internal StackPanel ConflictResolutionPanel;
-        internal RadioButton ConflictOverwrite;
-        internal RadioButton ConflictAutoRename;
-        internal RadioButton ConflictSkip;
-        internal Expander AdvancedExpander;
-        internal ComboBox PresetCombo;
-        internal TextBox FilenamePatternBox;
-        internal TextBlock PatternPreview;
-        internal CheckBox PreserveMetadataCheckBox;
-        internal CheckBox ExtractMetadataCheckBox;
-        internal CheckBox MetadataOnlyCheckBox;
-        internal Border ProgressPanel;
-        internal ProgressBar ConversionProgressBar;
-        internal TextBlock ProgressFileText;
-        internal TextBlock ProgressCountText;
-        internal Border ThreadStatusPanel;
-        internal TextBlock ConvertingFilesText;
-        internal System.Windows.Shapes.Ellipse Thread1Indicator;
-        internal TextBlock Thread1Text;
-        internal System.Windows.Shapes.Ellipse Thread2Indicator;
-        internal TextBlock Thread2Text;
-        internal System.Windows.Shapes.Ellipse Thread3Indicator;
-        internal TextBlock Thread3Text;
-        internal System.Windows.Shapes.Ellipse Thread4Indicator;
-        internal TextBlock Thread4Text;
-        internal Button ThemeToggleButton;
-        internal TextBlock StatusText;
-        internal Button CancelButton;
-        internal Button ConvertButton;
-
-        private bool _contentLoaded;
-
         public string StartupPath { get; set; }
 
         public MainWindow() {
@@ -266,7 +196,7 @@ namespace LotusConverter.App.Views {
                 if (TrialBannerText != null) {
                     TrialBannerText.Text = $"📁 Trial Mode: {status.TrialFilesRemaining} of 25 files remaining";
                 }
-            } else if (status.State == LicenseState.Expired) {
+            } else if (status.State == LicenseState.TrialExpired) {
                 TrialBanner.Visibility = Visibility.Visible;
                 if (TrialBannerText != null) {
                     TrialBannerText.Text = "⚠\uFE0F Trial expired - Please purchase a license to continue";
@@ -747,7 +677,7 @@ namespace LotusConverter.App.Views {
             }
 
             LicenseStatus license = App.LicenseManager.GetStatus();
-            if (license.State == LicenseState.Expired) {
+            if (license.State == LicenseState.TrialExpired) {
                 StyledMessageBox.Show("Your trial has expired. Please purchase a license to continue converting files.",
                     "Trial Expired", MessageBoxButton.OK, MessageBoxImage.Warning, this);
                 new LicenseWindow { Owner = this }.ShowDialog();
@@ -828,6 +758,7 @@ namespace LotusConverter.App.Views {
                         string formatName = GetFormatDisplayName(format);
                         string passLabel = formats.Count > 1 ? $" (format {fi + 1}/{formats.Count})" : "";
                         bool isFirstPass = fi == 0;
+                        OutputMode passMode = mode == OutputMode.InPlaceReplace && fi < formats.Count - 1 ? OutputMode.InPlaceAlongside : mode;
 
                         var progress = new Progress<ParallelConversionProgress>(p => {
                             ConversionProgressBar.Value = p.PercentComplete;
@@ -847,7 +778,7 @@ namespace LotusConverter.App.Views {
                         File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UI: Starting conversion pass {fi + 1}/{formats.Count} — format: {format}\n");
 
                         ConversionResult passResult = await _conversionService.ConvertParallelAsync(
-                            selectedFiles, format, mode, outputDir, _rootFolder.FullPath, keepFolderStructure,
+                            selectedFiles, format, passMode, outputDir, _rootFolder.FullPath, keepFolderStructure,
                             conflictResolution, progress, _cancellationTokenSource.Token, filenamePattern, preserveMetadata);
 
                         foreach (ConversionFileResult succeeded in passResult.SuccessfulFiles) {
@@ -1669,24 +1600,6 @@ namespace LotusConverter.App.Views {
                     e.Handled = true;
                     return;
             }
-        }
-
-        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification="Generated code.")]
-        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode", Justification="Generated code.")]
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.2.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/LotusConverter;V3.1.1.0;component/views/mainwindow.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\..\..\..\LotusConverter.App\Views\MainWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
         }
     }
 }

@@ -275,7 +275,7 @@ public partial class QuickConvertWindow : Window
         }
 
         ProgressText.Text = "Scanning files...";
-        var scanner = new WpdConverter.Core.Conversion.DirectoryScanner();
+        var scanner = new WpdConverter.Core.Conversion.DirectoryScanner(App.Product);
         var files = new List<WpdConverter.Core.Conversion.WpdFileInfo>();
         // The root starts as the parent of the first input. Line 331 replaces it with each
         // directory that scans successfully, so the last such directory wins.
@@ -340,11 +340,11 @@ public partial class QuickConvertWindow : Window
                     ProgressText.Text = $"Converting... {completed}/{totalSteps} ({pct}%)";
                 });
                 string userSelectedDir = _outputDir ?? rootPath;
-                // If the chosen folder is the root, outputs go beside the sources (Side mode, no
-                // directory). Otherwise they are exported into _outputDir, with the structure kept
+                // If the chosen folder is the root, outputs go beside the sources (InPlaceAlongside, no
+                // directory). Otherwise they are mirrored into _outputDir, with the structure kept
                 // relative to rootPath.
                 bool outSame = string.Equals(Path.GetFullPath(userSelectedDir), Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase);
-                var modeForPass = outSame ? WpdConverter.Core.Conversion.OutputMode.Side : WpdConverter.Core.Conversion.OutputMode.Export;
+                var modeForPass = outSame ? WpdConverter.Core.Conversion.OutputMode.InPlaceAlongside : WpdConverter.Core.Conversion.OutputMode.MirrorStructure;
                 var dirForPass = outSame ? null : _outputDir;
                 var result = await _conversionService.ConvertParallelAsync(
                     files, format, modeForPass, dirForPass, rootPath,

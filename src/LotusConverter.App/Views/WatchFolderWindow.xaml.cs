@@ -199,9 +199,9 @@ public partial class WatchFolderWindow : Window
 
         var formats = GetSelectedFormats();
         // A blank or whitespace-only output box means the output goes beside the source
-        // (SameFolder). Any other value mirrors the output into that folder.
+        // (InPlaceAlongside). Any other value mirrors the output into that folder.
         var outputDir = string.IsNullOrWhiteSpace(OutputPathBox.Text) ? null : OutputPathBox.Text.Trim();
-        var mode = outputDir != null ? OutputMode.MirrorFolder : OutputMode.SameFolder;
+        var mode = outputDir != null ? OutputMode.MirrorStructure : OutputMode.InPlaceAlongside;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var aggregated = new ConversionResult();
         var completedFormats = new List<string>();
@@ -234,7 +234,7 @@ public partial class WatchFolderWindow : Window
                         outputMode: mode,
                         customOutputDir: outputDir,
                         baseDir: wpdFile.Directory,
-                        recursive: true,
+                        preserveStructure: true,
                         conflictResolution: ConflictResolution.AutoRename);
 
                     foreach (var success in result.SuccessfulFiles)
