@@ -12,7 +12,7 @@ namespace WpdConverter.Core.Licensing;
 /// </summary>
 public class LicenseManager
 {
-    public const int TrialFileLimit = 25;
+    private const int TrialFileLimit = 25;
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     private readonly ProductProfile _product;
