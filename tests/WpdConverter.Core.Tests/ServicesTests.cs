@@ -22,6 +22,7 @@ public sealed class ServicesTests : IDisposable
     [Fact]
     public async Task HistoryKeepsSessionsWithASnapshotOfTheRunLogUntilCleared()
     {
+        await ConversionHistory.ClearAsync(_product);
         var logPath = ConversionService.GetLogFilePath(_product);
         Assert.Null(ConversionHistory.SnapshotLogFile(logPath, _product));
         var source = _temp.Wk1("a.wk1");

@@ -63,7 +63,8 @@ public static class ConversionHistory
         await Lock.WaitAsync();
         try
         {
-            File.Delete(HistoryPath(product));
+            if (File.Exists(HistoryPath(product)))
+                File.Delete(HistoryPath(product));
             if (Directory.Exists(SessionLogFolder(product)))
                 Directory.Delete(SessionLogFolder(product), recursive: true);
         }
