@@ -111,12 +111,16 @@ public sealed class ConversionServiceTests : IDisposable
     public async Task MirrorKeepsTheRelativeFoldersOnlyWhenAsked()
     {
         var source = _temp.Wk1("Sales", "North", "q1.wk1");
+        using var secondRoot = new TempFolder();
+        var other = Info(secondRoot.Wk1("Deep", "q2.wk1"));
+        other.RelativePath = Path.Combine("Deep", "q2.wk1");
         var output = _temp.Combine("out");
 
-        await Convert(source, OutputFormat.Csv, OutputMode.MirrorStructure, output, preserveStructure: true);
+        await _service.ConvertParallelAsync([Info(source), other], OutputFormat.Csv, OutputMode.MirrorStructure, output, _temp.Path, true);
         await Convert(source, OutputFormat.Csv, OutputMode.MirrorStructure, output, preserveStructure: false);
 
         Assert.True(File.Exists(Path.Combine(output, "Sales", "North", "q1.csv")));
+        Assert.True(File.Exists(Path.Combine(output, "Deep", "q2.csv")));
         Assert.True(File.Exists(Path.Combine(output, "q1.csv")));
         Assert.False(File.Exists(_temp.Combine("Sales", "North", "q1.csv")));
     }
