@@ -20,10 +20,10 @@ public partial class FeedbackWindow : Window
     private const string FeedbackFallbackApiUrl = "https://feedback-backup.example/api/feedback";
 
     /// <summary>
-    /// Held so a pending auto-close can be stopped when the window closes or a second submit
-    /// succeeds.
+    /// Held so a pending auto-close can be stopped when the window closes.
     /// </summary>
     private System.Windows.Threading.DispatcherTimer? _successTimer;
+    private bool _closed;
 
     public FeedbackWindow()
     {
@@ -37,6 +37,7 @@ public partial class FeedbackWindow : Window
     /// </summary>
     protected override void OnClosed(EventArgs e)
     {
+        _closed = true;
         if (_successTimer != null)
         {
             _successTimer.Stop();
@@ -53,7 +54,7 @@ public partial class FeedbackWindow : Window
 
     /// <summary>
     /// Empty or whitespace-only descriptions are rejected before any request is made. The button is
-    /// disabled while sending, so a second click cannot start a parallel post.
+    /// disabled while sending and after a success, so a second click cannot post again.
     /// </summary>
     private async void Submit_Click(object sender, RoutedEventArgs e)
     {
@@ -95,6 +96,8 @@ public partial class FeedbackWindow : Window
 
             var json = JsonSerializer.Serialize(payload);
             await PostFeedbackAsync(json);
+            // A window closed while the request ran has nothing left to show or close.
+            if (_closed) return;
 
             SuccessText.Text = "Thank you for your feedback!";
             SuccessText.Visibility = Visibility.Visible;
@@ -140,9 +143,8 @@ public partial class FeedbackWindow : Window
         }
         finally
         {
-            // Runs on success too, so the button is re-enabled during the 1.5 second delay before
-            // closing.
-            SubmitButton.IsEnabled = true;
+            // After a success the button stays disabled during the 1.5 second delay before closing.
+            SubmitButton.IsEnabled = _successTimer == null;
             SubmitButton.Content = "Submit";
         }
     }

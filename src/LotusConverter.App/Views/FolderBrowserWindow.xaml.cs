@@ -315,7 +315,8 @@ namespace LotusConverter.App.Views
                 {
                     // Each extension runs its own search, so a file whose name matches two
                     // patterns comes back twice; the set keeps only its first occurrence. A
-                    // failing pattern is skipped and the other extensions still contribute.
+                    // failing pattern is skipped and the other extensions still contribute; a
+                    // folder that cannot be read throws to the caller.
                     foreach (string f in Directory.GetFiles(root, "*" + ext, option))
                     {
                         if (seen.Add(f))
@@ -324,7 +325,7 @@ namespace LotusConverter.App.Views
                         }
                     }
                 }
-                catch { }
+                catch (ArgumentException) { }
             }
 
             // The count always equals files.Count.

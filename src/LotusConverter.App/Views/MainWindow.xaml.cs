@@ -804,7 +804,8 @@ namespace LotusConverter.App.Views {
                         try {
                             string csvPath = Path.Combine(outputDir ?? _rootFolder.FullPath, $"wpd_metadata_{DateTime.Now:yyyyMMdd_HHmmss}.csv");
                             await WpdMetadataExtractor.ExtractToCsvAsync(selectedFiles.Select(f => f.FullPath), csvPath, null, default);
-                        } catch {
+                        } catch (Exception ex) {
+                            StyledMessageBox.Show("The metadata CSV could not be saved: " + ex.Message, "Metadata Export Failed", MessageBoxButton.OK, MessageBoxImage.Warning, this);
                         }
                     }
                 }
@@ -843,7 +844,7 @@ namespace LotusConverter.App.Views {
                 ProgressPanel.Visibility = Visibility.Collapsed;
                 CancelButton.Visibility = Visibility.Collapsed;
                 ConvertButton.IsEnabled = true;
-                FormatPanel.IsEnabled = true;
+                FormatPanel.IsEnabled = MetadataOnlyCheckBox.IsChecked != true;
                 DestinationPanel.IsEnabled = true;
                 _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = null;

@@ -24,6 +24,7 @@ public partial class QuickConvertWindow : Window
     private bool _hasDirectory;
     private System.Threading.CancellationTokenSource? _cts;
     private string? _outputDir;
+    private bool _outputDirChosen;
     private bool _suppressFormatCheck;
 
     public QuickConvertWindow(string inputPath)
@@ -152,6 +153,7 @@ public partial class QuickConvertWindow : Window
         if (!string.IsNullOrEmpty(lastDir) && Directory.Exists(lastDir))
         {
             _outputDir = lastDir;
+            _outputDirChosen = true;
         }
         else if (_outputDir == null || !Directory.Exists(_outputDir))
         {
@@ -169,6 +171,7 @@ public partial class QuickConvertWindow : Window
         if (folderBrowser.ShowDialog() == true && !string.IsNullOrEmpty(folderBrowser.SelectedPath))
         {
             _outputDir = folderBrowser.SelectedPath;
+            _outputDirChosen = true;
             OutputDirText.Text = _outputDir;
             Views.Settings.Default.LastQuickOutputDir = _outputDir;
             Views.Settings.Default.Save();
@@ -241,9 +244,9 @@ public partial class QuickConvertWindow : Window
 
         var formatNames = formats.Select(f => f.ToString()).ToList();
         // Choices are saved before the licence check, so they persist even when the run is
-        // refused.
+        // refused. The output folder is saved only when the user chose it, not the source default.
         Views.Settings.Default.LastOutputFormats = string.Join(",", formatNames);
-        if (!string.IsNullOrEmpty(_outputDir))
+        if (_outputDirChosen && !string.IsNullOrEmpty(_outputDir))
             Views.Settings.Default.LastQuickOutputDir = _outputDir;
         Views.Settings.Default.Save();
 
@@ -277,8 +280,8 @@ public partial class QuickConvertWindow : Window
         ProgressText.Text = "Scanning files...";
         var scanner = new WpdConverter.Core.Conversion.DirectoryScanner(App.Product);
         var files = new List<WpdConverter.Core.Conversion.WpdFileInfo>();
-        // The root starts as the parent of the first input. Line 331 replaces it with each
-        // directory that scans successfully, so the last such directory wins.
+        // The root starts as the parent of the first input, and becomes that input itself when it
+        // is a directory that scans successfully, matching the default output folder.
         var rootPath = Path.GetDirectoryName(_inputPaths[0]) ?? _inputPaths[0];
 
         foreach (var inputPath in _inputPaths)
@@ -289,7 +292,7 @@ public partial class QuickConvertWindow : Window
                 if (scanResult.Success && scanResult.RootFolder != null)
                 {
                     files.AddRange(scanner.GetSelectedFiles(scanResult.RootFolder));
-                    rootPath = inputPath;
+                    if (inputPath == _inputPaths[0]) rootPath = inputPath;
                 }
             }
             else if (File.Exists(inputPath))

@@ -22,6 +22,7 @@ public partial class ReviewWindow : Window
     private const string FeedbackFallbackApiUrl = "https://feedback-backup.example/api/feedback";
     private int _rating;
     private DispatcherTimer? _successTimer;
+    private bool _closed;
 
     public ReviewWindow()
     {
@@ -31,6 +32,7 @@ public partial class ReviewWindow : Window
 
     protected override void OnClosed(System.EventArgs e)
     {
+        _closed = true;
         if (_successTimer != null)
         {
             _successTimer.Stop();
@@ -74,7 +76,7 @@ public partial class ReviewWindow : Window
 
     /// <summary>
     /// A rating of 0 means no star was clicked yet, so nothing is sent. The button stays disabled
-    /// while the request runs, which blocks double submission.
+    /// while the request runs and after it succeeds, which blocks double submission.
     /// </summary>
     private async void Submit_Click(object sender, RoutedEventArgs e)
     {
@@ -114,6 +116,8 @@ public partial class ReviewWindow : Window
 
             var json = JsonSerializer.Serialize(payload);
             await PostFeedbackAsync(json);
+            // A window closed while the request ran has nothing left to show or close.
+            if (_closed) return;
 
             SuccessText.Text = "Thank you for your review!";
             SuccessText.Visibility = Visibility.Visible;
@@ -158,7 +162,7 @@ public partial class ReviewWindow : Window
         }
         finally
         {
-            SubmitButton.IsEnabled = true;
+            SubmitButton.IsEnabled = _successTimer == null;
             SubmitButton.Content = "Submit Review";
         }
     }

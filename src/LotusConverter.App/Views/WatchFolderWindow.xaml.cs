@@ -210,13 +210,15 @@ public partial class WatchFolderWindow : Window
         // converted once per selected format.
         foreach (var filePath in filePaths)
         {
+            // A file that is gone by now gets size 0; its conversion then fails and is logged.
+            var fileInfo = new FileInfo(filePath);
             var wpdFile = new WpdFileInfo
             {
                 FullPath = filePath,
                 FileName = Path.GetFileName(filePath),
                 RelativePath = Path.GetFileName(filePath),
                 Directory = Path.GetDirectoryName(filePath) ?? "",
-                FileSize = new FileInfo(filePath).Length,
+                FileSize = fileInfo.Exists ? fileInfo.Length : 0,
                 IsSelected = true
             };
 
