@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace LotusConverter.App.Views;
 
@@ -22,7 +23,7 @@ public partial class FeedbackWindow : Window
     /// <summary>
     /// Held so a pending auto-close can be stopped when the window closes.
     /// </summary>
-    private System.Windows.Threading.DispatcherTimer? _successTimer;
+    private DispatcherTimer? _successTimer;
     private bool _closed;
 
     public FeedbackWindow()
@@ -110,7 +111,7 @@ public partial class FeedbackWindow : Window
                 _successTimer = null;
             }
 
-            _successTimer = new System.Windows.Threading.DispatcherTimer
+            _successTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1.5)
             };

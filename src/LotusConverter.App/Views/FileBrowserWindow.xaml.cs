@@ -91,7 +91,7 @@ public partial class FileBrowserWindow : Window
         // Also add common special folders
         AddSpecialFolder("📁 Documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
         AddSpecialFolder("🖥️ Desktop", Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
-        AddSpecialFolder("📥 Downloads", System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
+        AddSpecialFolder("📥 Downloads", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
     }
 
     private void AddSpecialFolder(string name, string path)

@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using WpdConverter.Core.Services;
 
 namespace LotusConverter.App.Views;
@@ -54,7 +57,7 @@ public partial class HistoryWindow : Window
         SessionList.ItemsSource = viewModels;
     }
 
-    private void PopulateSummary(System.Collections.Generic.List<ConversionSession> sessions)
+    private void PopulateSummary(List<ConversionSession> sessions)
     {
         var totalConverted = sessions.Sum(s => s.SuccessCount);
         var totalSize = sessions.Sum(s => s.TotalOutputBytes);
@@ -68,7 +71,7 @@ public partial class HistoryWindow : Window
         SummaryPanel.Visibility = Visibility.Visible;
     }
 
-    private void PopulateFormatBreakdown(System.Collections.Generic.List<ConversionSession> sessions)
+    private void PopulateFormatBreakdown(List<ConversionSession> sessions)
     {
         var formatFiles = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var formatSessions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -102,26 +105,26 @@ public partial class HistoryWindow : Window
 
             var card = new Border
             {
-                Background = (System.Windows.Media.Brush)FindResource("SurfaceBrush"),
+                Background = (Brush)FindResource("SurfaceBrush"),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10, 5, 10, 5),
                 Margin = new Thickness(0, 0, 6, 6),
             };
-            var stack = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var stack = new StackPanel { Orientation = Orientation.Horizontal };
             stack.Children.Add(new TextBlock
             {
                 Text = fmt,
-                Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush"),
+                Foreground = (Brush)FindResource("AccentBrush"),
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             });
             stack.Children.Add(new TextBlock
             {
                 Text = $"  {fileCount:N0} file{(fileCount == 1 ? "" : "s")}  ·  {sessionCount} session{(sessionCount == 1 ? "" : "s")}",
-                Foreground = (System.Windows.Media.Brush)FindResource("TextSecondaryBrush"),
+                Foreground = (Brush)FindResource("TextSecondaryBrush"),
                 FontSize = 12,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             });
             card.Child = stack;
             FormatBreakdownPanel.Children.Add(card);
@@ -139,7 +142,7 @@ public partial class HistoryWindow : Window
                 // A failure to open the log through the shell is ignored, with no message.
                 try
                 {
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                    Process.Start(new ProcessStartInfo
                     {
                         FileName = vm.LogFilePath,
                         UseShellExecute = true
@@ -221,7 +224,7 @@ public partial class HistoryWindow : Window
 
         try
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("Date,Formats,Total Files,Converted,Failed,Skipped,Duration (s),Input Size (bytes),Output Size (bytes),Log File");
             foreach (var s in sessions.OrderByDescending(x => x.Date))
             {
@@ -234,7 +237,7 @@ public partial class HistoryWindow : Window
                 sb.AppendLine($"{s.Date:yyyy-MM-dd HH:mm:ss},\"{formats}\",{s.TotalFiles},{s.SuccessCount},{s.FailedCount},{s.SkippedCount},{s.ElapsedSeconds:F1},{s.TotalInputBytes},{s.TotalOutputBytes},\"{logPath}\"");
             }
             await File.WriteAllTextAsync(dialog.SelectedFilePath, sb.ToString());
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = dialog.SelectedFilePath,
                 UseShellExecute = true
@@ -270,7 +273,7 @@ public partial class HistoryWindow : Window
 
         try
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("Session Date,Status,Format,Source Folder,Source File,Dest Folder,Dest File,Error");
 
             foreach (var session in sessions.OrderByDescending(x => x.Date))
@@ -295,7 +298,7 @@ public partial class HistoryWindow : Window
             }
 
             await File.WriteAllTextAsync(dialog.SelectedFilePath, sb.ToString());
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = dialog.SelectedFilePath,
                 UseShellExecute = true

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 using WpdConverter.Core.Conversion;
 using WpdConverter.Core.Licensing;
+using WpdConverter.Core.Services;
 
 namespace LotusConverter.App.Views;
 
@@ -22,7 +25,7 @@ public partial class QuickConvertWindow : Window
     private readonly List<string> _inputPaths = new();
     private readonly ConversionService _conversionService = new(App.Product);
     private bool _hasDirectory;
-    private System.Threading.CancellationTokenSource? _cts;
+    private CancellationTokenSource? _cts;
     private string? _outputDir;
     private bool _outputDirChosen;
     private bool _suppressFormatCheck;
@@ -83,18 +86,18 @@ public partial class QuickConvertWindow : Window
         {
             case LicenseState.Licensed:
                 LicenseStatusText.Text = "✓ Licensed";
-                LicenseStatusText.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
+                LicenseStatusText.Foreground = (Brush)FindResource("SuccessBrush");
                 break;
             case LicenseState.Trial:
                 // The label turns to the warning colour at 5 or fewer remaining conversions.
                 LicenseStatusText.Text = $"Trial: {status.TrialFilesRemaining} of {25} conversions remaining";
                 LicenseStatusText.Foreground = status.TrialFilesRemaining <= 5
-                    ? (System.Windows.Media.Brush)FindResource("WarningBrush")
-                    : (System.Windows.Media.Brush)FindResource("TextSecondaryBrush");
+                    ? (Brush)FindResource("WarningBrush")
+                    : (Brush)FindResource("TextSecondaryBrush");
                 break;
             case LicenseState.TrialExpired:
                 LicenseStatusText.Text = "Trial expired — please purchase a license";
-                LicenseStatusText.Foreground = (System.Windows.Media.Brush)FindResource("ErrorBrush");
+                LicenseStatusText.Foreground = (Brush)FindResource("ErrorBrush");
                 ConvertButton.IsEnabled = false;
                 break;
         }
@@ -149,7 +152,7 @@ public partial class QuickConvertWindow : Window
     {
         // The last folder chosen is preferred over the source folder, but only while it still
         // exists on disk.
-        var lastDir = Views.Settings.Default.LastQuickOutputDir;
+        var lastDir = Settings.Default.LastQuickOutputDir;
         if (!string.IsNullOrEmpty(lastDir) && Directory.Exists(lastDir))
         {
             _outputDir = lastDir;
@@ -173,14 +176,14 @@ public partial class QuickConvertWindow : Window
             _outputDir = folderBrowser.SelectedPath;
             _outputDirChosen = true;
             OutputDirText.Text = _outputDir;
-            Views.Settings.Default.LastQuickOutputDir = _outputDir;
-            Views.Settings.Default.Save();
+            Settings.Default.LastQuickOutputDir = _outputDir;
+            Settings.Default.Save();
         }
     }
 
     private void LoadSavedFormats()
     {
-        var saved = Views.Settings.Default.LastOutputFormats;
+        var saved = Settings.Default.LastOutputFormats;
         if (string.IsNullOrEmpty(saved)) return;
         // Suppression stops Format_Changed from re-checking a toggle while every toggle is cleared
         // before the saved set is applied.
@@ -245,10 +248,10 @@ public partial class QuickConvertWindow : Window
         var formatNames = formats.Select(f => f.ToString()).ToList();
         // Choices are saved before the licence check, so they persist even when the run is
         // refused. The output folder is saved only when the user chose it, not the source default.
-        Views.Settings.Default.LastOutputFormats = string.Join(",", formatNames);
+        Settings.Default.LastOutputFormats = string.Join(",", formatNames);
         if (_outputDirChosen && !string.IsNullOrEmpty(_outputDir))
-            Views.Settings.Default.LastQuickOutputDir = _outputDir;
-        Views.Settings.Default.Save();
+            Settings.Default.LastQuickOutputDir = _outputDir;
+        Settings.Default.Save();
 
         // Check license/trial
         var status = App.LicenseManager.GetStatus();
@@ -278,8 +281,8 @@ public partial class QuickConvertWindow : Window
         }
 
         ProgressText.Text = "Scanning files...";
-        var scanner = new WpdConverter.Core.Conversion.DirectoryScanner(App.Product);
-        var files = new List<WpdConverter.Core.Conversion.WpdFileInfo>();
+        var scanner = new DirectoryScanner(App.Product);
+        var files = new List<WpdFileInfo>();
         // The root starts as the parent of the first input, and becomes that input itself when it
         // is a directory that scans successfully, matching the default output folder.
         var rootPath = Path.GetDirectoryName(_inputPaths[0]) ?? _inputPaths[0];
@@ -288,7 +291,7 @@ public partial class QuickConvertWindow : Window
         {
             if (Directory.Exists(inputPath))
             {
-                var scanResult = await scanner.ScanAsync(inputPath, true, null, System.Threading.CancellationToken.None, true);
+                var scanResult = await scanner.ScanAsync(inputPath, true, null, CancellationToken.None, true);
                 if (scanResult.Success && scanResult.RootFolder != null)
                 {
                     files.AddRange(scanner.GetSelectedFiles(scanResult.RootFolder));
@@ -298,7 +301,7 @@ public partial class QuickConvertWindow : Window
             else if (File.Exists(inputPath))
             {
                 var fi = new FileInfo(inputPath);
-                files.Add(new WpdConverter.Core.Conversion.WpdFileInfo
+                files.Add(new WpdFileInfo
                 {
                     FileName = fi.Name, FullPath = fi.FullName, RelativePath = fi.Name,
                     Directory = fi.DirectoryName ?? "", FileSize = fi.Length, IsSelected = true
@@ -318,12 +321,12 @@ public partial class QuickConvertWindow : Window
         if (status.State == LicenseState.Trial && files.Count > status.TrialFilesRemaining)
             files = files.Take(status.TrialFilesRemaining).ToList();
 
-        _cts = new System.Threading.CancellationTokenSource();
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        _cts = new CancellationTokenSource();
+        var stopwatch = Stopwatch.StartNew();
         // Progress runs over every file and format pair. For example, 3 files and 2 formats give 6
         // steps.
         int totalSteps = files.Count * formats.Count;
-        var aggregated = new WpdConverter.Core.Conversion.ConversionResult();
+        var aggregated = new ConversionResult();
 
         ProgressText.Text = $"Converting {files.Count} file{(files.Count == 1 ? "" : "s")} to {formats.Count} format{(formats.Count == 1 ? "" : "s")}...";
         try
@@ -335,7 +338,7 @@ public partial class QuickConvertWindow : Window
                 // done. In the second of 2 passes over 3 files, a CompletedCount of 2 shows as 5/6
                 // (83%).
                 int passOffset = fi * files.Count;
-                var fileProgress = new Progress<WpdConverter.Core.Conversion.ParallelConversionProgress>(p =>
+                var fileProgress = new Progress<ParallelConversionProgress>(p =>
                 {
                     int completed = passOffset + p.CompletedCount;
                     int pct = totalSteps > 0 ? (int)(completed * 100.0 / totalSteps) : 0;
@@ -347,12 +350,12 @@ public partial class QuickConvertWindow : Window
                 // directory). Otherwise they are mirrored into _outputDir, with the structure kept
                 // relative to rootPath.
                 bool outSame = string.Equals(Path.GetFullPath(userSelectedDir), Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase);
-                var modeForPass = outSame ? WpdConverter.Core.Conversion.OutputMode.InPlaceAlongside : WpdConverter.Core.Conversion.OutputMode.MirrorStructure;
+                var modeForPass = outSame ? OutputMode.InPlaceAlongside : OutputMode.MirrorStructure;
                 var dirForPass = outSame ? null : _outputDir;
                 var result = await _conversionService.ConvertParallelAsync(
                     files, format, modeForPass, dirForPass, rootPath,
                     preserveStructure: true,
-                    conflictResolution: WpdConverter.Core.Conversion.ConflictResolution.Overwrite,
+                    conflictResolution: ConflictResolution.Overwrite,
                     progress: fileProgress,
                     cancellationToken: _cts.Token);
 
@@ -379,9 +382,9 @@ public partial class QuickConvertWindow : Window
         UpdateLicenseStatus();
 
         // Save to history
-        var logSnapshot = WpdConverter.Core.Services.ConversionHistory.SnapshotLogFile(
-            WpdConverter.Core.Conversion.ConversionService.GetLogFilePath(App.Product), App.Product);
-        var session = new WpdConverter.Core.Services.ConversionSession
+        var logSnapshot = ConversionHistory.SnapshotLogFile(
+            ConversionService.GetLogFilePath(App.Product), App.Product);
+        var session = new ConversionSession
         {
             Date = DateTime.Now, Formats = formatNames,
             TotalFiles = aggregated.TotalCount, SuccessCount = aggregated.SuccessCount,
@@ -392,7 +395,7 @@ public partial class QuickConvertWindow : Window
         };
         // This call is not awaited, so the completion panel is shown without waiting for history
         // to be saved.
-        WpdConverter.Core.Services.ConversionHistory.SaveSessionAsync(session, App.Product);
+        ConversionHistory.SaveSessionAsync(session, App.Product);
 
         // Show completion
         ConvertProgress.Value = 100;
@@ -408,12 +411,12 @@ public partial class QuickConvertWindow : Window
         if (aggregated.FailureCount == 0)
         {
             CompletionText.Text = "Conversion complete!";
-            CompletionText.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
+            CompletionText.Foreground = (Brush)FindResource("SuccessBrush");
         }
         else
         {
             CompletionText.Text = $"Conversion finished with errors";
-            CompletionText.Foreground = (System.Windows.Media.Brush)FindResource("WarningBrush");
+            CompletionText.Foreground = (Brush)FindResource("WarningBrush");
         }
 
         string formatsDisplay = string.Join(", ", formatNames.Select(f => f.ToUpper()));
@@ -435,7 +438,7 @@ public partial class QuickConvertWindow : Window
         // This opens the folder through the shell, and only when it still exists.
         if (!string.IsNullOrEmpty(_outputDir) && Directory.Exists(_outputDir))
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = _outputDir,
                 UseShellExecute = true

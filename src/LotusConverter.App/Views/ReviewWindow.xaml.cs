@@ -30,7 +30,7 @@ public partial class ReviewWindow : Window
         App.HookTitleBarTheme(this);
     }
 
-    protected override void OnClosed(System.EventArgs e)
+    protected override void OnClosed(EventArgs e)
     {
         _closed = true;
         if (_successTimer != null)
@@ -97,13 +97,13 @@ public partial class ReviewWindow : Window
         {
             // Falls back from the informational version to the assembly version, then to
             // "unknown", so the payload always has an appVersion.
-            var version = System.Reflection.Assembly.GetEntryAssembly()?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
-                ?? System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString()
+            var version = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+                ?? Assembly.GetEntryAssembly()?.GetName().Version?.ToString()
                 ?? "unknown";
             var comments = CommentsTextBox.Text?.Trim();
             // An empty comment becomes a text like "4/5 stars", so description is never empty.
             var description = string.IsNullOrEmpty(comments) ? $"{_rating}/5 stars" : comments;
-            var payload = new System.Collections.Generic.Dictionary<string, object>
+            var payload = new Dictionary<string, object>
             {
                 ["type"] = "review",
                 ["description"] = description,
@@ -172,7 +172,7 @@ public partial class ReviewWindow : Window
     /// HttpRequestException moves on to the backup; any other exception propagates at once. If both
     /// fail, the last error is rethrown.
     /// </summary>
-    private static async System.Threading.Tasks.Task PostFeedbackAsync(string json)
+    private static async Task PostFeedbackAsync(string json)
     {
         HttpRequestException? lastError = null;
         var urls = new[] { FeedbackApiUrl, FeedbackFallbackApiUrl };

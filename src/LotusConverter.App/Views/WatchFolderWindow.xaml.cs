@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using WpdConverter.Core.Conversion;
 using WpdConverter.Core.Licensing;
 using WpdConverter.Core.Services;
@@ -129,7 +131,7 @@ public partial class WatchFolderWindow : Window
     private void WatchFormat_CheckChanged(object sender, RoutedEventArgs e)
     {
         if (_suppressFormatCheck) return;
-        if (sender is System.Windows.Controls.Primitives.ToggleButton btn &&
+        if (sender is ToggleButton btn &&
             btn.IsChecked == false && GetCheckedFormats().Count == 0)
         {
             // Setting IsChecked back to true raises Checked, which re-enters this handler. The
@@ -202,7 +204,7 @@ public partial class WatchFolderWindow : Window
         // (InPlaceAlongside). Any other value mirrors the output into that folder.
         var outputDir = string.IsNullOrWhiteSpace(OutputPathBox.Text) ? null : OutputPathBox.Text.Trim();
         var mode = outputDir != null ? OutputMode.MirrorStructure : OutputMode.InPlaceAlongside;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         var aggregated = new ConversionResult();
         var completedFormats = new List<string>();
 
