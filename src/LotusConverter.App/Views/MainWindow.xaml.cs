@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,10 +18,7 @@ using WpdConverter.Core.Services;
 using Path = System.IO.Path;
 
 namespace LotusConverter.App.Views {
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : global::System.Windows.Window, global::System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow : Window {
         private const string FolderIconData = "M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z";
 
         private readonly DirectoryScanner _scanner;
@@ -1604,5 +1599,3 @@ namespace LotusConverter.App.Views {
         }
     }
 }
-
-#pragma warning restore 1591
