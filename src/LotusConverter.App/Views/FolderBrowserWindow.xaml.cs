@@ -230,7 +230,7 @@ namespace LotusConverter.App.Views
             {
                 // The list shows top-level files only, ordered by name; the count badge may also
                 // mention files in subfolders.
-                var topLevelFiles = CountAndCollect(path, SearchOption.TopDirectoryOnly).Item1
+                var topLevelFiles = CountAndCollect(path, SearchOption.TopDirectoryOnly).files
                     .Select(f => new FileInfo(f))
                     .OrderBy(f => f.Name)
                     .Select(f => new FilePreviewItem
@@ -248,7 +248,7 @@ namespace LotusConverter.App.Views
                         // The recursive search includes top-level files, so subtracting them
                         // leaves only files below this folder. If the deep search fails, the count
                         // stays zero and the preview shows top-level files alone.
-                        subFolderCount = CountAndCollect(path, SearchOption.AllDirectories).Item1.Count - topLevelFiles.Count;
+                        subFolderCount = CountAndCollect(path, SearchOption.AllDirectories).files.Count - topLevelFiles.Count;
                     }
                     catch { }
                 }

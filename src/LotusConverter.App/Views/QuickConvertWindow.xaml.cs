@@ -90,7 +90,7 @@ public partial class QuickConvertWindow : Window
                 break;
             case LicenseState.Trial:
                 // The label turns to the warning colour at 5 or fewer remaining conversions.
-                LicenseStatusText.Text = $"Trial: {status.TrialFilesRemaining} of {25} conversions remaining";
+                LicenseStatusText.Text = $"Trial: {status.TrialFilesRemaining} of 25 conversions remaining";
                 LicenseStatusText.Foreground = status.TrialFilesRemaining <= 5
                     ? (Brush)FindResource("WarningBrush")
                     : (Brush)FindResource("TextSecondaryBrush");
@@ -415,7 +415,7 @@ public partial class QuickConvertWindow : Window
         }
         else
         {
-            CompletionText.Text = $"Conversion finished with errors";
+            CompletionText.Text = "Conversion finished with errors";
             CompletionText.Foreground = (Brush)FindResource("WarningBrush");
         }
 

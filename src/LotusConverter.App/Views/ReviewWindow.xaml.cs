@@ -175,9 +175,7 @@ public partial class ReviewWindow : Window
     private static async Task PostFeedbackAsync(string json)
     {
         HttpRequestException? lastError = null;
-        var urls = new[] { FeedbackApiUrl, FeedbackFallbackApiUrl };
-
-        foreach (var url in urls)
+        foreach (var url in new[] { FeedbackApiUrl, FeedbackFallbackApiUrl })
         {
             // A new content object for each attempt, because the one used in a finished request is
             // disposed along with it.
